@@ -143,12 +143,12 @@ namespace MidaDex.Logging
                             FileName);
                         var existing = Directory.GetFiles(directory, $"{fileType}*.log", SearchOption.TopDirectoryOnly);
 
-                        // Create a new file
+                        // Create a new file, or append to the one named for the same millisecond
                         _currentSize = 0;
                         _currentStart = DateTime.Now;
                         _currentFile = new FileStream(
                             fileName,
-                            FileMode.Create,
+                            FileMode.Append,
                             FileAccess.Write,
                             FileShare.Read);
 
@@ -227,6 +227,6 @@ namespace MidaDex.Logging
 
         const string NewLine = "\r\n";
         const string DateFormat = "yyyy-MM-ddTHH-mm-ss-fff";
-        static readonly Encoding Encoding = Encoding.ASCII;
+        static readonly Encoding Encoding = Encoding.UTF8;
     }
 }

@@ -109,13 +109,15 @@ namespace MidaDex.Logging
                     }
                     else
                     {
-                        Address = IPAddress.Any;
+                        Address = IPAddress.Loopback;
                     }
                     Start();
                 }
             }
             catch
-            { }
+            {
+                Close();
+            }
         }
 
         void Start()
@@ -157,8 +159,11 @@ namespace MidaDex.Logging
         void HandleClient(
             Socket newClient)
         {
-            _clients.Add(
-                newClient);
+            lock (_clients)
+            {
+                _clients.Add(
+                    newClient);
+            }
 
             var desc = "TcpTraceListener " + DateTime.Now.ToString(
                 "s",
@@ -185,7 +190,7 @@ namespace MidaDex.Logging
 
         static readonly CultureInfo Culture = CultureInfo.InvariantCulture;
 
-        static readonly Encoding Encoding = Encoding.ASCII;
+        static readonly Encoding Encoding = Encoding.UTF8;
         const string NewLine = "\r\n";
 
         TcpListener _listener;
@@ -218,35 +223,39 @@ namespace MidaDex.Logging
 
                     var bytes = Encoding.GetBytes(str);
 
-                    foreach (var client in _clients)
+                    lock (_clients)
                     {
-                        try
+                        foreach (var client in _clients)
                         {
-                            SendToOne(
-                                client,
-                                bytes);
-                        }
-                        catch
-                        {
-                            _remove.Add(
-                                client);
-                        }
-                    }
-
-                    if (_remove != null &&
-                        _remove.Count > 0)
-                    {
-                        try
-                        {
-                            foreach (var client in _remove)
+                            try
                             {
-                                _clients.Remove(
+                                SendToOne(
+                                    client,
+                                    bytes);
+                            }
+                            catch
+                            {
+                                _remove.Add(
                                     client);
                             }
                         }
-                        finally
+
+                        if (_remove != null &&
+                            _remove.Count > 0)
                         {
-                            _remove.Clear();
+                            try
+                            {
+                                foreach (var client in _remove)
+                                {
+                                    _clients.Remove(
+                                        client);
+                                    client.Close();
+                                }
+                            }
+                            finally
+                            {
+                                _remove.Clear();
+                            }
                         }
                     }
                 }

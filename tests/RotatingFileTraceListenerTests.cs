@@ -33,6 +33,25 @@ namespace MidaDex.Logging.Tests
         }
 
         [Fact]
+        public void RotationsWithinOneMillisecond_KeepEveryLine()
+        {
+            var listener = new RotatingFileTraceListener(Path.Combine(_folder, "App"))
+            {
+                MaxSize = 1
+            };
+            var lines = Enumerable.Range(1, 20).Select(i => "line " + i + "\r\n").ToArray();
+            foreach (var line in lines)
+            {
+                listener.Write(line);
+            }
+            listener.Close();
+
+            Assert.Equal(
+                String.Concat(lines),
+                String.Concat(Directory.GetFiles(_folder).OrderBy(f => f).Select(File.ReadAllText)));
+        }
+
+        [Fact]
         public void ReadsLimitsFromAttributes_AndRotatesOnMaxAge()
         {
             var listener = new RotatingFileTraceListener(Path.Combine(_folder, "App"));

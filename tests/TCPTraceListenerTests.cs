@@ -14,11 +14,7 @@ namespace MidaDex.Logging.Tests
         [Fact]
         public void ServesTraceOutputToEveryClient_AndDropsGoneOnes()
         {
-            var free = new TcpListener(IPAddress.Loopback, 0);
-            free.Start();
-            var port = ((IPEndPoint)free.LocalEndpoint).Port;
-            free.Stop();
-
+            var port = FreePort();
             var listener = new TCPTraceListener(port + "|127.0.0.1")
             {
                 Name = "tcp"
@@ -68,10 +64,68 @@ namespace MidaDex.Logging.Tests
         }
 
         [Fact]
-        public void UnparsableInitializeData_LeavesItNotListening()
+        public void ClientConnectingWhileSending_MissesNoMessage()
         {
+            var port = FreePort();
+            var listener = new TCPTraceListener(port, IPAddress.Loopback);
+            var connected = new ManualResetEvent(false);
+            listener.ConnectionReceived += (s, e) => connected.Set();
+            try
+            {
+                // The first client reads nothing, so a big message stalls on it.
+                var stalled = new TcpClient("127.0.0.1", port);
+                Assert.True(connected.WaitOne(5000));
+                var reader = Reader(new TcpClient("127.0.0.1", port));
+                reader.ReadLine();
+                var big = new string('x', 32 * 1024 * 1024);
+                var sending = new Thread(() => listener.WriteLine(big));
+                sending.Start();
+                Thread.Sleep(500);
+                connected.Reset();
+                new TcpClient("127.0.0.1", port);
+                connected.WaitOne(500);
+                stalled.GetStream().CopyToAsync(Stream.Null);
+
+                Assert.Equal(big.Length, reader.ReadLine().Length);
+                sending.Join();
+            }
+            finally
+            {
+                listener.Close();
+            }
+        }
+
+        [Fact]
+        public void InitializeData_PortAloneBindsLoopback_AndFailuresLeaveItNotListening()
+        {
+            var port = FreePort();
+            var portOnly = new TCPTraceListener(port.ToString());
+            Assert.True(portOnly.Listening);
+            Assert.Equal(IPAddress.Loopback, portOnly.Address);
+
+            var taken = new TcpListener(IPAddress.Loopback, 0);
+            taken.Start();
+            try
+            {
+                var takenPort = ((IPEndPoint)taken.LocalEndpoint).Port;
+                Assert.False(new TCPTraceListener(takenPort + "|127.0.0.1").Listening);
+            }
+            finally
+            {
+                taken.Stop();
+                portOnly.Close();
+            }
             Assert.False(new TCPTraceListener("port|127.0.0.1").Listening);
             Assert.False(new TCPTraceListener((string)null).Listening);
+        }
+
+        static int FreePort()
+        {
+            var free = new TcpListener(IPAddress.Loopback, 0);
+            free.Start();
+            var port = ((IPEndPoint)free.LocalEndpoint).Port;
+            free.Stop();
+            return port;
         }
 
         static StreamReader Reader(TcpClient client)
