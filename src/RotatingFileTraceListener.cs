@@ -54,18 +54,18 @@ namespace MidaDex.Logging
             if (!_attribsLoaded)
             {
                 _attribsLoaded = true;
-                int id;
+                int value;
                 if (Int32.TryParse(
                     Attributes["MaxFiles"],
-                    out id))
+                    out value))
                 {
-                    MaxFiles = id;
+                    MaxFiles = value;
                 }
                 if (Int32.TryParse(
                     Attributes["MaxSize"],
-                    out id))
+                    out value))
                 {
-                    MaxSize = id;
+                    MaxSize = value;
                 }
                 TimeSpan ts;
                 if (TimeSpan.TryParse(
@@ -139,9 +139,9 @@ namespace MidaDex.Logging
                                             fileName);
                         
                         Directory.CreateDirectory(directory);
-                        var fileType = Path.GetFileNameWithoutExtension(
+                        var baseName = Path.GetFileNameWithoutExtension(
                             FileName);
-                        var existing = Directory.GetFiles(directory, $"{fileType}*.log", SearchOption.TopDirectoryOnly);
+                        var existing = Directory.GetFiles(directory, $"{baseName}*.log", SearchOption.TopDirectoryOnly);
 
                         // Create a new file, or append to the one named for the same millisecond
                         _currentSize = 0;

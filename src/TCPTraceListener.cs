@@ -97,11 +97,11 @@ namespace MidaDex.Logging
             try
             {
                 var args = initializeData.Split('|');
-                int id; IPAddress ip;
+                int port; IPAddress ip;
                 if (args.Length >= 1 &&
-                    Int32.TryParse(args[0], out id))
+                    Int32.TryParse(args[0], out port))
                 {
-                    Port = id;
+                    Port = port;
                     if (args.Length >= 2 &&
                         IPAddress.TryParse(args[1], out ip))
                     {
