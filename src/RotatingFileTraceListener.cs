@@ -168,8 +168,7 @@ namespace MidaDex.Logging
                         }
                     }
 
-                    var sm = message as string;
-                    var str = sm ?? message.ToString();
+                    var str = message.ToString();
                     if (endLine)
                     {
                         str += NewLine;

@@ -213,8 +213,7 @@ namespace MidaDex.Logging
             {
                 try
                 {
-                    var sm = message as string;
-                    var str = sm ?? message.ToString();
+                    var str = message.ToString();
 
                     if (endLine)
                     {
